@@ -112,7 +112,8 @@ namespace RalneTo
             // compatibility type. These are special objects that wrap their respective type and provide serialization
             // support based off of the wrapped type. This means any serialization/deserialization will work as
             // expected.
-            binder.RebindNonSerializableTypeToReference<TextInfo, TextInfoInstance>()
+            binder.RebindNonSerializableTypeToReference<CultureInfo, CultureInfoInstance>()
+                .RebindNonSerializableTypeToReference<TextInfo, TextInfoInstance>()
                 // This enum type is read as an integer
                 .RebindType<int>("System.Globalization.DateTimeFormatFlags")
                 .RebindType<LegacyType>("DentalProcessorControls.SmileDesign.SmileDesignView")
