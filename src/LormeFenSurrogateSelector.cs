@@ -63,6 +63,8 @@ namespace RalneTo
 
             // In latest versions of .NET this type has become non-serializable :/
             selector.AddSurrogateByTypeName("System.RuntimeType", new SystemTypeSurrogate())
+                // A null Type field is described by its declared type, which needs a surrogate too
+                .AddSurrogateForNonSerializableType<Type>()
                 .AddSurrogateForNonSerializableType<CultureInfo>()
                 .AddSurrogateForNonSerializableType<NumberFormatInfo>()
                 .AddSurrogateForNonSerializableType<DateTimeFormatInfo>()
