@@ -52,8 +52,8 @@ namespace RalneTo.Compatibility
                 {
                     type = delegateType.FullName,
                     assembly = delegateType.Assembly.FullName,
-                    targetTypeAssembly = invocation.Method.DeclaringType?.Assembly.FullName,
-                    targetTypeName = invocation.Method.DeclaringType?.FullName,
+                    targetTypeAssembly = invocation.Method.DeclaringType.Assembly.FullName,
+                    targetTypeName = invocation.Method.DeclaringType.FullName,
                     methodName = invocation.Method.Name,
                     delegateEntry = entry
                 };
