@@ -74,14 +74,20 @@ namespace RalneTo
             try
             {
                 // If the name is missing, try looking at app references
-                return string.IsNullOrEmpty(assemblyName)
-                    ? Type.GetType(typeName, throwOnError, ignoreCase)
-                    : Assembly.Load(assemblyName)?.GetType(typeName, throwOnError, ignoreCase) ??
-                      OnGetTypeFailed(assemblyName, typeName, ignoreCase);
+                return (string.IsNullOrEmpty(assemblyName)
+                           ? Type.GetType(typeName, throwOnError, ignoreCase)
+                           : Assembly.Load(assemblyName)?.GetType(typeName, throwOnError, ignoreCase)) ??
+                       OnGetTypeFailed(assemblyName, typeName, ignoreCase);
             }
             catch (Exception e)
             {
-                return OnGetTypeFailed(assemblyName, typeName, ignoreCase, e);
+                var type = OnGetTypeFailed(assemblyName, typeName, ignoreCase, e);
+                if (type == null && throwOnError)
+                {
+                    throw;
+                }
+
+                return type;
             }
         }
 
@@ -115,18 +121,18 @@ namespace RalneTo
             // So we have to search for assembly references
             for (var index = typeName.IndexOf(assemblyName.Name, StringComparison.InvariantCulture);
                  index != -1;
-                 index = typeName.IndexOf(assemblyName.Name, StringComparison.InvariantCulture))
+                 index = typeName.IndexOf(assemblyName.Name, index + 1, StringComparison.InvariantCulture))
             {
-                // Resolve this assembly name, but only if it is "embedded"
-                if (!TryFindAssemblyName(typeName, assemblyName, out var offset, out var length))
+                // Resolve this assembly name, but only if it is "embedded"; a hit in a namespace is skipped
+                if (!TryFindAssemblyName(typeName, assemblyName, index, out var offset, out var length))
                 {
-                    break;
+                    continue;
                 }
 
-                // Grab the real assembly name and replace it with the new name
-                var existingAssemblyNameValue = typeName.Substring(offset, length);
+                // Replace the real assembly name with the new name, and search on after the new name
                 var targetAssemblyNameValue = targetAssemblyName.FullName;
-                typeName = typeName.Replace(existingAssemblyNameValue, targetAssemblyNameValue);
+                typeName = typeName.Remove(offset, length).Insert(offset, targetAssemblyNameValue);
+                index += targetAssemblyNameValue.Length - 1;
             }
 
             return typeName;
@@ -192,16 +198,17 @@ namespace RalneTo
         /// </summary>
         /// <param name="value">The type name</param>
         /// <param name="assemblyName">The name of the assembly we are to rebind</param>
+        /// <param name="startIndex">The index to search from</param>
         /// <param name="offset">The offset to the assembly name</param>
         /// <param name="length">The length of the assembly name</param>
         /// <returns><c>true</c> if the assembly name was found, otherwise <c>false</c></returns>
-        private static bool TryFindAssemblyName(string value, AssemblyName assemblyName, out int offset, out int length)
+        private static bool TryFindAssemblyName(string value, AssemblyName assemblyName, int startIndex, out int offset, out int length)
         {
             // Example of embedded type (see comments above, this is one type name but when it is rebound we must only
             // change the seemingly incorrect assembly name inside the type name - it begins and ends both in '[', ']'
             // System.Collections.Generic.List`1[[DentalCore.Workflow.DataCollections.IWorkflow, DentalHelperLib, Version=1.5.2.0, Culture=neutral, PublicKeyToken=null]]
 
-            var index = value.IndexOf(assemblyName.Name, StringComparison.InvariantCulture);
+            var index = value.IndexOf(assemblyName.Name, startIndex, StringComparison.InvariantCulture);
             var endIndex = value.IndexOf(']', Math.Max(index, 0));
 
             offset = index;

@@ -95,6 +95,18 @@ namespace RalneTo.Tests
                 });
 
             Assert.Equal(4, Assert.Single(OldData.Read<List<Part>>(Reader(binder), data)).Width);
+
+            // The namespace begins with the old assembly name, and the new name holds it too
+            data = new OldData().Assembly("RalneTo, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null")
+                .Write(new List<Part> { new Part { Width = 6 } });
+            binder = new LormeFenSerializationBinder().RebindAssembly("RalneTo", RebindAssembly.ToTargetAssemblyByName,
+                new RebindAssemblyContext
+                {
+                    Flags = RebindAssemblyFlags.RebindWithinTypeName,
+                    TargetAssemblyName = new AssemblyName("RalneTo.Tests")
+                });
+
+            Assert.Equal(6, Assert.Single(OldData.Read<List<Part>>(Reader(binder), data)).Width);
         }
 
         [Fact]
@@ -142,7 +154,11 @@ namespace RalneTo.Tests
         public void TypeServiceCustomHandler_FindsATypeThatCannotBeLoaded()
         {
             var data = new OldData().Name<FrameworkType>("mscorlib", "System.UnitySerializationHolder")
-                .Write(new FrameworkType { Data = "Lost.Part", AssemblyName = "LostLib" });
+                .Write(new object[]
+                {
+                    new FrameworkType { Data = "Lost.Part", AssemblyName = "LostLib" },
+                    new FrameworkType { Data = "Lost.Part", AssemblyName = "" }
+                });
             var asked = new List<string>();
             TypeService.SetCustomHandler((assemblyName, typeName, ignoreCase, exception) =>
             {
@@ -152,8 +168,9 @@ namespace RalneTo.Tests
             try
             {
                 var binder = LormeFenSerializationBinder.CreateWithDefaultRebindings(null);
-                Assert.Equal(typeof(Part), OldData.Read<object>(Reader(binder), data));
+                Assert.Equal(new object[] { typeof(Part), typeof(Part) }, OldData.Read<object[]>(Reader(binder), data));
                 Assert.Contains("LostLib:Lost.Part", asked);
+                Assert.Contains(":Lost.Part", asked);
             }
             finally
             {
