@@ -75,9 +75,7 @@ namespace RalneTo
             if (forWriting)
             {
                 // Make the application's event delegates serializable
-                var delegateSurrogate = new DelegateSurrogate(
-                    new DelegateSerializationFilterByTargetNamespace(new[] { "DentalBaseDotNet", "DentalNesting" }),
-                    log);
+                var delegateSurrogate = new DelegateSurrogate(DelegateSerializationHolder.Filter, log);
 
                 selector.AddSurrogateByTypeName(
                     "DentalBaseDotNet.GetContextMenuStripContentEvent",

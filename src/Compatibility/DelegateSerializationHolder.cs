@@ -15,6 +15,12 @@ namespace RalneTo.Compatibility
     public sealed class DelegateSerializationHolder : IObjectReference, ISerializable
     {
         /// <summary>
+        /// Decides which delegates are written and restored: those to the application's own handlers.
+        /// </summary>
+        internal static readonly IDelegateSerializationFilter Filter =
+            new DelegateSerializationFilterByTargetNamespace(new[] { "DentalBaseDotNet", "DentalNesting" });
+
+        /// <summary>
         /// The entry that is to be deserialized.
         /// </summary>
         private readonly DelegateEntry _delegateEntry;
@@ -71,13 +77,13 @@ namespace RalneTo.Compatibility
         }
 
         /// <summary>
-        /// A hook to check access to a restored delegate; it currently returns the delegate unchanged.
+        /// Check that a restored delegate calls one of the application's own handlers.
         /// </summary>
         /// <param name="delegate">A delegate</param>
-        /// <returns>The delegate</returns>
+        /// <returns>The delegate, or <c>null</c> if <see cref="Filter"/> refuses it</returns>
         private static System.Delegate EnsureDelegateAccessPermission(System.Delegate @delegate)
         {
-            return @delegate;
+            return Filter.CanSerializeDelegate(@delegate) ? @delegate : null;
         }
 
         /// <summary>

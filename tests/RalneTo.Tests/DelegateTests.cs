@@ -50,5 +50,23 @@ namespace RalneTo.Tests
             Assert.Null(handlers[1].Target);
             Assert.Contains(log, message => message.Contains(nameof(Foreign)));
         }
+
+        [Fact]
+        public void OlderFile_RestoresOnlyTheApplicationsHandlers()
+        {
+            var handlers = new FrameworkDelegateEntry(typeof(OnMouseInOutEvent), typeof(DelegateTests), nameof(Foreign),
+                new FrameworkDelegateEntry(typeof(OnMouseInOutEvent), typeof(Pickable), nameof(Pickable.OnMouseStatic), null));
+            var data = new OldData()
+                .Name<FrameworkDelegate>("mscorlib", "System.DelegateSerializationHolder")
+                .Name<FrameworkDelegateEntry>("mscorlib", "System.DelegateSerializationHolder+DelegateEntry")
+                .Write(new Sample { Value = new FrameworkDelegate { Delegate = handlers } });
+            var formatter = BinaryFormatterFactory.NewBinaryFormatter()
+                .WithSerializationBinder(() => LormeFenSerializationBinder.CreateWithDefaultRebindings(null))
+                .Create();
+
+            var read = Assert.IsType<OnMouseInOutEvent>(OldData.Read<Sample>(formatter, data).Value);
+
+            Assert.Equal(nameof(Pickable.OnMouseStatic), Assert.Single(read.GetInvocationList()).Method.Name);
+        }
     }
 }

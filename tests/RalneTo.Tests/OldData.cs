@@ -87,6 +87,29 @@ namespace RalneTo.Tests
         public int UnityType = 4;
     }
 
+    /// <summary>What .NET Framework wrote for a delegate: its invocations, the last first.</summary>
+    [Serializable]
+    public sealed class FrameworkDelegate
+    {
+        public FrameworkDelegateEntry Delegate;
+    }
+
+    /// <summary>What .NET Framework wrote for an invocation of a static method.</summary>
+    [Serializable]
+    public sealed class FrameworkDelegateEntry
+    {
+        public string type, assembly, targetTypeAssembly, targetTypeName, methodName;
+        public object target;
+        public FrameworkDelegateEntry delegateEntry;
+
+        public FrameworkDelegateEntry(Type delegateType, Type targetType, string method, FrameworkDelegateEntry next)
+        {
+            (type, assembly) = (delegateType.FullName, delegateType.Assembly.FullName);
+            (targetTypeName, targetTypeAssembly, methodName) = (targetType.FullName, targetType.Assembly.FullName, method);
+            delegateEntry = next;
+        }
+    }
+
     /// <summary>A class without [Serializable].</summary>
     public sealed class Cache
     {
