@@ -18,7 +18,7 @@ namespace RalneTo
         /// <summary>
         /// A flag that is used to detect if this instance is already registered.
         /// </summary>
-        private int _isRegisteredToBinaryEventFormatterEventSource;
+        private int _isRegisteredToBinaryFormatterEventSource;
 
         /// <summary>
         /// Create a new <see cref="SerializationEventWriter"/> instance.
@@ -53,7 +53,7 @@ namespace RalneTo
         public void RegisterToBinaryFormatterEventSource(EventLevel level = EventLevel.LogAlways)
         {
             // Only register once
-            if (Interlocked.CompareExchange(ref _isRegisteredToBinaryEventFormatterEventSource, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _isRegisteredToBinaryFormatterEventSource, 1, 0) != 0)
             {
                 return;
             }
@@ -63,7 +63,7 @@ namespace RalneTo
                 if (e.EventSource?.Name == "System.Runtime.Serialization.Formatters.Binary.BinaryFormatterEventSource" &&
                     s is EventListener self)
                 {
-                    self?.EnableEvents(e.EventSource, level);
+                    self.EnableEvents(e.EventSource, level);
                 }
             };
         }
