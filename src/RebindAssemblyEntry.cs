@@ -108,10 +108,10 @@ namespace RalneTo
             }
 
             // When rebinding like this we fix types that have the old assembly name embedded in the full type name
-            var hasTypeNameRequiresBinding = IsRebindWithinTypeNameRequired(typeName);
+            var isRebindWithinTypeNameRequired = IsRebindWithinTypeNameRequired(typeName);
 
             // The binder must still bind the type that has an embedded wrong assembly name
-            if (hasTypeNameRequiresBinding)
+            if (isRebindWithinTypeNameRequired)
             {
                 typeName = TypeService.RebindAssembly(typeName, _assemblyName, assembly.GetName());
             }
@@ -119,7 +119,7 @@ namespace RalneTo
             try
             {
                 var type = assembly.GetType(typeName);
-                if (type == null && hasTypeNameRequiresBinding)
+                if (type == null && isRebindWithinTypeNameRequired)
                 {
                     type = TypeService.GetType(null, typeName, true);
                 }
